@@ -146,6 +146,7 @@ public sealed class Host
 
         foreach (Row row in Rows().Where(r => r.Shown))
         {
+            // Adding 0 prints the first row's y of -0 as 0.
             o.Append($"\n  {row.Y + 0f,5}  {row.Name,-14} {Stats(row.Name)}");
             if (cooksInto.TryGetValue(row.Name, out string into)) o.Append($" -> {into} {Stats(into)}");
             if (row.Bar != null) o.Append("  bar " + string.Join(" + ", row.Bar.Select(w => w.ToString("0.#"))));
