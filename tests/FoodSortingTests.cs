@@ -22,7 +22,8 @@ public class FoodSortingTests
     {
         string path = Path.GetTempFileName();
         File.WriteAllLines(path, lines);
-        return new Host(path, false);
+        try { return new Host(path, false); }
+        finally { File.Delete(path); }
     }
 
     private static string[] Names(Host host) => host.Rows().Where(r => r.Shown).Select(r => r.Name).ToArray();
