@@ -48,11 +48,6 @@ namespace BepInEx.Bootstrap
     }
 }
 
-namespace BepInEx.Configuration
-{
-    public class ConfigFile { }
-}
-
 namespace BepInEx.Logging
 {
     public class ManualLogSource
