@@ -21,15 +21,15 @@ internal static class FoodSort
     internal const int Health = 0, Stamina = 1, Eitr = 2;
 
     internal static readonly bool[] Active = new bool[3];
-    internal static bool AnyActive => Active[0] || Active[1] || Active[2];
+    internal static bool AnyActive => Active[Health] || Active[Stamina] || Active[Eitr];
 
     internal static bool HasFood        { get; private set; }
     internal static bool HasEitr        { get; private set; }
     internal static float MaxSum        { get; private set; }
 
     // A recipe counts as food if its own item has stats, or if cooking or fermenting turns it into something that does.
-    private static Dictionary<string, ItemDrop.ItemData.SharedData> cookedInto;
-    private static ZNetScene                                        cookedIntoScene;
+    private static Dictionary<string, ItemData.SharedData> cookedInto;
+    private static ZNetScene                                cookedIntoScene;
 
     internal static void Scan(List<Recipe> recipes, CraftingStation station)
     {
@@ -589,7 +589,7 @@ internal static class SortButtons
             RectTransform segment       = new GameObject(Letters[s], typeof(RectTransform), typeof(Image)).GetComponent<RectTransform>();
             segment.SetParent(bar, false);
 
-            segment.anchorMin = new Vector2(0f, 0f);
+            segment.anchorMin = Vector2.zero;
             segment.anchorMax = new Vector2(0f, 1f);
             segment.pivot     = new Vector2(0f, 0.5f);
 
@@ -611,7 +611,7 @@ internal static class SortButtons
         if (name && name.gameObject.activeSelf)
         {
             var t                   = (RectTransform)name;
-            bar.anchorMin           = bar.anchorMax = bar.pivot = new Vector2(0f, 0f);
+            bar.anchorMin           = bar.anchorMax = bar.pivot = Vector2.zero;
             bar.anchoredPosition    = new Vector2(t.anchoredPosition.x, 3f);
         }
         else
