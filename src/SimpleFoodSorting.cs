@@ -377,12 +377,11 @@ internal static class SortButtons
 
         for (int i = 0; i < 3; i++)
         {
-            int       stat = i;
-            TMP_Text  text;
+            int stat = i;
 
             // stat is a copy of i so each listener keeps its own index instead of the final loop
             // value.
-            Buttons[i] = MakeButton(gui, "Sort" + Letters[i], clickSfx, () => Toggle(gui, stat), out Glows[i], out text);
+            Buttons[i] = MakeButton(gui, "Sort" + Letters[i], clickSfx, () => Toggle(gui, stat), out Glows[i], out TMP_Text text);
 
             text.gameObject.SetActive(true);
             if (font) { text.font = font.font; text.fontSharedMaterial = font.fontSharedMaterial; }
@@ -509,10 +508,9 @@ internal static class SortButtons
 
         column.anchorMin = column.anchorMax = repair.anchorMin;
         column.pivot = new Vector2(0.5f, 1f);
-        float centre = repair.rect.center.x;
         // Adding the rect centre and bottom edge places the column's top centre 16 units below the
         // repair button whatever its pivot.
-        column.localPosition = repair.localPosition + new Vector3(centre, repair.rect.yMin - GapBelowRepair, 0f);
+        column.localPosition = repair.localPosition + new Vector3(repair.rect.center.x, repair.rect.yMin - GapBelowRepair, 0f);
 
         float y = 0f;
         for (int i = 0; i < 3; i++)
