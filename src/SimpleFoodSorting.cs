@@ -402,15 +402,15 @@ internal static class SortButtons
 
         for (int i = 0; i < 3; i++)
         {
-            RectTransform sample  = new GameObject("Glyph" + Letters[i], typeof(RectTransform), typeof(Image)).GetComponent<RectTransform>();
-            sample.SetParent(barToggle.transform, false);
+            RectTransform glyph   = new GameObject("Glyph" + Letters[i], typeof(RectTransform), typeof(Image)).GetComponent<RectTransform>();
+            glyph.SetParent(barToggle.transform, false);
 
             // Each glyph bar sits 0.18 lower and 0.14 shorter than the one above, giving three
             // stepped bars.
-            sample.anchorMin = new Vector2(0.24f, 0.62f - i * 0.18f);
-            sample.anchorMax = new Vector2(0.76f - i * 0.14f, 0.72f - i * 0.18f);
-            sample.offsetMin = sample.offsetMax = Vector2.zero;
-            Image image = sample.GetComponent<Image>();
+            glyph.anchorMin = new Vector2(0.24f, 0.62f - i * 0.18f);
+            glyph.anchorMax = new Vector2(0.76f - i * 0.14f, 0.72f - i * 0.18f);
+            glyph.offsetMin = glyph.offsetMax = Vector2.zero;
+            Image image = glyph.GetComponent<Image>();
             image.color          = Opaque(BarColors[i]);
             image.raycastTarget  = false;
         }
