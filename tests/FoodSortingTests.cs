@@ -1,4 +1,4 @@
-// Each job through the plug-in as the example loads it, then the rules the jobs rest on.
+// Each feature through the plug-in as the example loads it, then the rules the features rest on.
 using System;
 using System.IO;
 using System.Linq;
